@@ -30,6 +30,7 @@ public class WindowTests : IDisposable
     {
         window.Dispose();
         server.Stop();
+        Directory.Delete(data, true);
     }
 
     [Fact]
@@ -47,7 +48,8 @@ public class WindowTests : IDisposable
     [Fact]
     public void BrowsePutsTheChosenFileIntoFileToInsert()
     {
-        string chosen = Path.GetTempFileName();
+        string chosen = Path.Combine(data, "chosen.txt");
+        File.WriteAllText(chosen, "");
         Answer(dialog =>
         {
             All(dialog).OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = chosen;

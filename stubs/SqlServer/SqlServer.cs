@@ -96,7 +96,8 @@ namespace SqlServerStandIn
         {
             SqliteConnection db = null;
             using (client)
-            using (BinaryReader reader = new BinaryReader(client.GetStream()))
+            using (NetworkStream stream = client.GetStream())
+            using (BinaryReader reader = new BinaryReader(stream))
             {
                 try
                 {
@@ -105,11 +106,11 @@ namespace SqlServerStandIn
                     while ((message = Read(reader, out type)) != null)
                     {
                         if (type == 0x12)
-                            Send(client.GetStream(), PreLogin());
+                            Send(stream, PreLogin());
                         else if (type == 0x10)
-                            Send(client.GetStream(), Login(message, out db));
+                            Send(stream, Login(message, out db));
                         else if (type == 0x03 && db != null)
-                            Send(client.GetStream(), Execute(db, message));
+                            Send(stream, Execute(db, message));
                     }
                 }
                 catch (IOException)
