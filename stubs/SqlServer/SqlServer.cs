@@ -149,7 +149,7 @@ namespace SqlServerStandIn
         private static void Send(Stream stream, byte[] reply)
         {
             const int Size = 4088;
-            for (int at = 0, id = 1; at == 0 || at < reply.Length; at += Size, id++)
+            for (int at = 0, id = 1; at < reply.Length; at += Size, id++)
             {
                 int length = Math.Min(Size, reply.Length - at);
                 bool last = at + length == reply.Length;
@@ -170,10 +170,11 @@ namespace SqlServerStandIn
             db = null;
             string user = Field(message, 40);
             string database = Field(message, 68);
+            int offset = BitConverter.ToUInt16(message, 44);
             byte[] secret = new byte[BitConverter.ToUInt16(message, 46) * 2];
             for (int i = 0; i < secret.Length; i++)
             {
-                int b = message[BitConverter.ToUInt16(message, 44) + i] ^ 0xA5;
+                int b = message[offset + i] ^ 0xA5;
                 secret[i] = (byte)(b << 4 | b >> 4);
             }
             string file;
