@@ -334,9 +334,16 @@ namespace InsertFilesIntoDatabase
                 FileStream fs = new FileStream(FileToInsert.Text, FileMode.Open, FileAccess.Read);
                 // The whole file is held in memory, and the cast to Int32 throws for files of 2 GB
                 // or more, which the catch below reports.
-                byte[] bytes = new byte[fs.Length] ;
-                fs.Read(bytes,0,Convert.ToInt32(fs.Length));
-                fs.Close();
+                byte[] bytes;
+                try
+                {
+                    bytes = new byte[fs.Length] ;
+                    fs.Read(bytes,0,Convert.ToInt32(fs.Length));
+                }
+                finally
+                {
+                    fs.Close();
+                }
 
                 // Set the parameters
                 paramFileData.Value = bytes;
