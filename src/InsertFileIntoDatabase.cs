@@ -301,7 +301,6 @@ namespace InsertFilesIntoDatabase
 
         private void InsertButton_Click(object sender, EventArgs e)
         {
-            string strConnectionString;
             // The builder escapes each field, so a semicolon typed into a box cannot add extra
             // connection settings.
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
@@ -309,9 +308,8 @@ namespace InsertFilesIntoDatabase
             builder.InitialCatalog = DatabaseName.Text;
             builder.UserID = UserName.Text;
             builder.Password = Password.Text;
-            strConnectionString = builder.ConnectionString;
             // Initialize the connection
-            SqlConnection con = new SqlConnection(strConnectionString);
+            SqlConnection con = new SqlConnection(builder.ConnectionString);
             // Any failure, from the file read, the connection or the insert, ends here and is
             // shown to the user as the exception message; nothing is retried.
             try
